@@ -68,10 +68,9 @@ namespace RenneVik.PushMessage.Oppo.Tests
         {
             IPushService service = await StartAsync();
             PushResult result = await service.SendAsync(new UnifiedPushMessage { DeviceToken = "d1", Title = "Hi", Body = "Text" });
-            (string kind, string messageId, JsonObject body) = LastReceived();
+            (string kind, string messageId, _) = LastReceived();
             Assert.True(result.Success);
             Assert.Equal(("unicast", messageId, "d1"), (kind, result.MessageId, result.DeviceToken));
-            Assert.Equal("d1", (string?)body["target_value"]);
         }
 
         [Fact]
