@@ -115,7 +115,7 @@ namespace RenneVik.PushMessage.Oppo.Tests
         }
 
         [Fact]
-        public async Task RejectedMessageReportsTheBodyForSendOnly()
+        public async Task RejectedMessageReportsThePlatformCode()
         {
             IPushService service = await StartAsync();
             PushResult send = await service.SendAsync(new UnifiedPushMessage { Title = "Hi" });
@@ -124,8 +124,7 @@ namespace RenneVik.PushMessage.Oppo.Tests
             Assert.Equal("10003", send.ErrorCode);
             Assert.Equal("unicast needs a target_value", send.ErrorMessage);
             Assert.False(broadcast.Success);
-            Assert.Null(broadcast.ErrorCode);
-            Assert.Contains("10004", broadcast.RawResponse);
+            Assert.Equal("10004", broadcast.ErrorCode);
         }
 
         [Fact]

@@ -56,7 +56,7 @@ namespace RenneVik.PushMessage.Oppo.Service
             try
             {
                 // 获取OPPO认证令牌
-                string? oppoAuthToken = await GetOppoAuthTokenAsync();
+                string? oppoAuthToken = await GetOppoAuthTokenAsync(cancellationToken);
                 // GetOppoAuthTokenAsync returns null on every failure and has already logged the
                 // cause, so only a generic AUTH_FAILED is reported here.
                 if (string.IsNullOrEmpty(oppoAuthToken))
@@ -75,10 +75,10 @@ namespace RenneVik.PushMessage.Oppo.Service
                 object oppoMessage = BuildOppoMessage(message);
                 
                 // 发送推送请求
-                HttpResponseMessage response = await _service.SendNotificationAsync(
+                using HttpResponseMessage response = await _service.SendNotificationAsync(
                     oppoAuthToken,
                     oppoMessage,
-                    default);
+                    cancellationToken);
 
                 PushResult result = new PushResult
                 {
@@ -171,7 +171,7 @@ namespace RenneVik.PushMessage.Oppo.Service
             try
             {
                 // 获取OPPO认证令牌
-                string? oppoAuthToken = await GetOppoAuthTokenAsync();
+                string? oppoAuthToken = await GetOppoAuthTokenAsync(cancellationToken);
                 // This checks for whitespace, while SendAsync checks only for empty; either way,
                 // the token method never returns a blank string.
                 if (string.IsNullOrWhiteSpace(oppoAuthToken))
@@ -189,10 +189,10 @@ namespace RenneVik.PushMessage.Oppo.Service
                 object oppoMessage = BuildOppoMessage(message);
                 
                 // 发送广播推送
-                HttpResponseMessage response = await _service.BroadcastAsync(
+                using HttpResponseMessage response = await _service.BroadcastAsync(
                     oppoAuthToken,
                     oppoMessage,
-                    default);
+                    cancellationToken);
 
                 PushResult result = new PushResult
                 {
@@ -205,10 +205,13 @@ namespace RenneVik.PushMessage.Oppo.Service
                 if (response.StatusCode == System.Net.HttpStatusCode.OK)
                 {
                     OppoResponse? oppoResponse = JsonSerializer.Deserialize<OppoResponse>(await response.Content.ReadAsStringAsync(cancellationToken));
-                    // Unlike SendAsync, a 200 with a non-zero Code yields Success false with no
-                    // ErrorCode or ErrorMessage; only RawResponse shows why.
                     result.Success = oppoResponse?.Code == 0;
                     result.MessageId = oppoResponse?.Data?.MessageId;
+                    if (!result.Success)
+                    {
+                        result.ErrorCode = oppoResponse?.Code.ToString();
+                        result.ErrorMessage = oppoResponse?.Message;
+                    }
                 }
                 else
                 {
@@ -273,7 +276,7 @@ namespace RenneVik.PushMessage.Oppo.Service
                 };
 
                 // 请求OPPO认证令牌
-                HttpResponseMessage response = await _service.GetTokenAsync(
+                using HttpResponseMessage response = await _service.GetTokenAsync(
                     authInfo,
                     "application/x-www-form-urlencoded",
                     cancellationToken);
